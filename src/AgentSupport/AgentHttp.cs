@@ -1,0 +1,341 @@
+/*
+ * Wires a per-host HTTP scan together. HttpAgentWorker takes its session id, callback and settings
+ * from the hosting agent base, and it holds the shared page result and special-device record. Scan
+ * controllers derive from AgentStateBase, which serves both as the session context (current state,
+ * URL, headers, completion event) and as the request callback. Each step class binds one state
+ * value to its controller. Results come back through observer interfaces that all extend
+ * IHttpRequestObserver. Shared results are created lazily under one lock and cleared on disposal.
+ */
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using Fendavel.MInfraIS2;
+using Fendavel.MInfraIS2.Http;
+using Fendavel.MInfraIS2.Info;
+using Fendavel.Utils;
+using MInfraIS2Agents;
+
+namespace AgentSupport
+{
+    /// <summary>
+    /// Passes the controller to the base together with the RelativeUri state it handles. It also
+    /// keeps a typed reference, so it can reach HttpScanController members that the base type
+    /// lacks.
+    /// </summary>
+    internal sealed class RelativeUriStep : StateHandler<AgentStateBase<MInfraIS2Agents.Http.HttpState>, MInfraIS2Agents.Http.HttpState>
+    {
+        private HttpScanController _scanController;
+
+        internal RelativeUriStep(HttpScanController controller)
+            : base((controller), MInfraIS2Agents.Http.HttpState.RelativeUri)
+        {
+            _scanController = (controller);
+        }
+    }
+
+    /// <summary>
+    /// Follows the same pattern as the relative-link step, but is bound to the AllowRedirect state.
+    /// </summary>
+    internal sealed class AllowRedirectStep : StateHandler<AgentStateBase<MInfraIS2Agents.Http.HttpState>, MInfraIS2Agents.Http.HttpState>
+    {
+        private HttpScanController _scanController;
+
+        internal AllowRedirectStep(HttpScanController controller)
+            : base((controller), MInfraIS2Agents.Http.HttpState.AllowRedirect)
+        {
+            _scanController = (controller);
+        }
+    }
+
+    /// <summary>
+    /// Bound to the AbsoluteUri state; the controller is stored twice, once in the base and once
+    /// with its concrete type.
+    /// </summary>
+    internal sealed class AbsoluteUriStep : StateHandler<AgentStateBase<MInfraIS2Agents.Http.HttpState>, MInfraIS2Agents.Http.HttpState>
+    {
+        private HttpScanController _scanController;
+
+        internal AbsoluteUriStep(HttpScanController controller)
+            : base((controller), MInfraIS2Agents.Http.HttpState.AbsoluteUri)
+        {
+            _scanController = (controller);
+        }
+    }
+
+    /// <summary>
+    /// Holds a scan state object only through its session-context view. The assignment in the
+    /// constructor is an implicit conversion, since AgentStateBase implements IHttpSessionContext.
+    /// </summary>
+    internal sealed class StateRelay : IDeviceTypeDetector
+    {
+        private IHttpSessionContext<MInfraIS2Agents.Http.HttpState> _sessionContext;
+
+        internal StateRelay(AgentStateBase<MInfraIS2Agents.Http.HttpState> state)
+        {
+            _sessionContext = state;
+        }
+    }
+
+    /// <summary>
+    /// Handles the Identify state of the special-device check. The base call only compiles if
+    /// SpecialDeviceDetector is an AgentStateBase over SpecialDeviceDetectionState.
+    /// </summary>
+    internal sealed class SpecialDeviceIdentifyStep : StateHandler<AgentStateBase<MInfraIS2Agents.Http.SpecialDeviceDetectionState>, MInfraIS2Agents.Http.SpecialDeviceDetectionState>
+    {
+        private const string LogoResourcePath = "/logo.res";
+        private const string SpeedportLteName = "Speedport LTE";
+        private SpecialDeviceDetector _detector;
+
+        internal SpecialDeviceIdentifyStep(SpecialDeviceDetector detector)
+            : base((detector), MInfraIS2Agents.Http.SpecialDeviceDetectionState.Identify)
+        {
+            _detector = (detector);
+        }
+    }
+
+    /// <summary>
+    /// Hands the request callback to HttpCallbackWrapper and adds the agent callback interface on
+    /// top of it.
+    /// </summary>
+    internal sealed class HttpCallbackAdapter2 : HttpCallbackWrapper, IHttpAgentCallbacks
+    {
+        internal HttpCallbackAdapter2(HttpRequestHelper.IHttpRequestCallback callback)
+            : base(callback)
+        {
+        }
+    }
+
+    /// <summary>
+    /// Runs the HTTP stage sequence for one address; the observer given to the constructor is
+    /// passed on to AgentStateBase.
+    /// </summary>
+    internal sealed class HttpScanController : AgentStateBase<MInfraIS2Agents.Http.HttpState>, IAddressStateHandler<MInfraIS2Agents.Http.HttpState>, IDisposable
+    {
+        private StateRelay _stateRelay;
+        private HttpCallbackAdapter _callbackAdapter;
+
+        internal HttpScanController(IHttpRequestObserver observer)
+            : base(observer)
+        {
+        }
+
+        private IDeviceResultObserver ResultObserver { get; }
+    }
+
+    internal sealed partial class HttpAgentWorker : IHttpRequestObserver, ISpecialDeviceObserver, IDeviceResultObserver, IDisposable
+    {
+        /// <summary>
+        /// The two device observer interfaces extend IHttpRequestObserver, so one OnResultReady and
+        /// one OnFailed serve all three interfaces.
+        /// </summary>
+        private IAgentBaseMainProtected<IAgentHttpCallback> _agentBase;
+        private IAgentHttpCallback _callback;
+        private Thread _workerThread;
+        /// <summary>
+        /// One handler runs the page scan and the other runs the special-device check.
+        /// </summary>
+        private IAddressStateHandler<MInfraIS2Agents.Http.HttpState> _httpStateHandler;
+        private IAddressStateHandler<MInfraIS2Agents.Http.SpecialDeviceDetectionState> _specialDeviceHandler;
+        private String _sessionId;
+        private MainPageResult _mainPageResult;
+        /// <summary>
+        /// Volatile, so a write on one thread is seen by readers on another thread without taking a
+        /// lock; the same holds for _disposing.
+        /// </summary>
+        private volatile bool _completed;
+        private HTTPSpecialDevice _specialDevice;
+        private volatile bool _disposing;
+        private ManualResetEvent _doneEvent;
+        private HttpReqResult _lastResult;
+        /// <summary>
+        /// _syncRoot guards the page result and special-device fields; _threadLock is a separate
+        /// lock object.
+        /// </summary>
+        private Object _syncRoot = new Object();
+        private Object _threadLock = new Object();
+
+        /// <summary>
+        /// Never returns null. The first read after a null assignment creates a new MainPageResult
+        /// inside the lock, so two threads racing on that read share one instance.
+        /// </summary>
+        private MainPageResult PageResult
+        {
+            get
+            {
+                lock (_syncRoot)
+                {
+                    if (_mainPageResult == null)
+                        _mainPageResult = new MainPageResult();
+                    return _mainPageResult;
+                }
+            }
+            set
+            {
+                lock (_syncRoot)
+                    _mainPageResult = value;
+            }
+        }
+
+        /// <summary>
+        /// Created lazily under the same lock, in the same way as PageResult.
+        /// </summary>
+        private HTTPSpecialDevice SpecialDevice
+        {
+            get
+            {
+                lock (_syncRoot)
+                {
+                    if (_specialDevice == null)
+                        _specialDevice = new HTTPSpecialDevice();
+                    return _specialDevice;
+                }
+            }
+            set
+            {
+                lock (_syncRoot)
+                    _specialDevice = value;
+            }
+        }
+
+        /// <summary>
+        /// Reads the session id and callback once from the agent base, so both stay fixed for the
+        /// worker's life. The null assignments go through the setters, so the first read of either
+        /// result creates it fresh.
+        /// </summary>
+        internal HttpAgentWorker(IAgentBaseMainProtected<IAgentHttpCallback> agentBase)
+        {
+            _agentBase = agentBase;
+            _sessionId = _agentBase.GetShortSessionID();
+            _callback = _agentBase.GetCallbackInstance();
+            PageResult = null;
+            SpecialDevice = null;
+            _completed = false;
+            _agentBase.SetCapabilities(0);
+            _agentBase.SetAbortTimeout(500);
+        }
+
+        public void Dispose()
+        {
+            // Volatile flag set before the thread is stopped, so any thread that reads it
+            // afterwards sees the new value.
+            _disposing = true;
+            bool stopped = StopWorkerThread();
+            // The fields are cleared directly and then again through the locked setters. After
+            // this, a read of PageResult or SpecialDevice builds a new empty object rather than
+            // returning null.
+            _mainPageResult = null;
+            _specialDevice = null;
+            _callback = null;
+            _agentBase = null;
+            PageResult = null;
+            SpecialDevice = null;
+            _completed = false;
+        }
+    }
+
+    internal interface IDeviceResultObserver : IHttpRequestObserver
+    {
+        void OnDeviceIdentified(HTTPDeviceType deviceType, HttpReqResult result, string name, string manufacturer, string model, string version);
+    }
+
+    internal interface ISpecialDeviceObserver : IHttpRequestObserver
+    {
+        void OnSpecialDeviceDetected(HTTPSpecialDetectType detectType, HttpReqResult result, HTTPSpecialDevice device);
+    }
+
+    internal interface IDeviceTypeDetector
+    {
+        HTTPDeviceType DetectDeviceType(MInfraIS2Agents.Http.HttpState state, String content, out MInfraIS2Agents.Http.HtmlPage page);
+
+        HTTPDeviceType DetectDeviceTypeAndPage(MInfraIS2Agents.Http.HttpState state, String content, out MInfraIS2Agents.Http.HtmlPage page);
+
+        HTTPDeviceType ClassifyDeviceType(MInfraIS2Agents.Http.HttpState state, String content);
+        
+        HTTPDeviceType ResolveDeviceType(MInfraIS2Agents.Http.HttpState state, String content);
+    }
+
+    /// <summary>
+    /// The type parameter only separates handlers by scan kind, because HandleAddress takes just
+    /// the address.
+    /// </summary>
+    internal interface IAddressStateHandler<TState> : IDisposable
+    {
+        void HandleAddress(IPAddress address);
+    }
+
+    internal interface IHttpRequestObserver
+    {
+        void OnResultReady(HttpReqResult result);
+
+        void OnFailed(HttpStatusCode statusCode, String message);
+    }
+
+    internal interface IHttpEventSink
+    {
+        void OnAddressResolved(IPAddress address);
+
+        void OnRequestCompleted(HttpReqResult result);
+
+        void OnResponseReceived(HttpWebResponse response);
+    }
+
+    internal interface IHttpAgentCallbacks
+    {
+        void ReportDevice(IPAddress address, String name, String manufacturer, String model, Boolean detected, Boolean completed);
+
+        void ReportStatus(String message, Boolean detected, Boolean completed);
+
+        void ReportDetails(String name, String details, Boolean detected, Boolean completed);
+        
+        HttpRequestHelper.IHttpRequestCallback HostState { get; }
+
+        String ReadBody(Stream stream);
+    }
+
+    /// <summary>
+    /// Carries the state one scan keeps between its steps: current stage, request URL and headers,
+    /// target address, detector and completion event. AgentStateBase implements it, so a scan
+    /// controller is its own context.
+    /// </summary>
+    internal interface IHttpSessionContext<TState>
+    {
+        ManualResetEvent CompletionEvent { get; }
+
+        IPAddress ServerAddress { get; }
+
+        IDeviceTypeDetector DeviceDetector { get; }
+
+        TState CurrentState { get; set; }
+
+        String RequestUrl { get; set; }
+
+        String UserAgent { get; set; }
+
+        String HostHeader { get; set; }
+
+        void SetHostName(String hostName);
+
+        String ReadResponseText(Stream stream);
+
+        string ExtractHeader(string headerName, HttpWebResponse response);
+
+        void RecordResult(HttpReqResult result);
+    }
+
+    internal abstract partial class AgentStateBase<TState> : IHttpSessionContext<TState>, HttpRequestHelper.IHttpRequestCallback, IDisposable
+    {
+        /// <summary>
+        /// Builds one debug line from two resource strings placed around the context, followed by a
+        /// newline and the exception. Through string concatenation the exception becomes
+        /// Exception.ToString, which includes type, message and stack trace. The context must not
+        /// be null, because ToString is called on it.
+        /// </summary>
+        private void LogException(Exception exception, string context)
+        {
+            WriteDebugLine(ResourceStrings.bn(576) + context.ToString() + ResourceStrings.bn(603) + Environment.NewLine + exception);
+        }
+    }
+}
