@@ -7,10 +7,13 @@
  * IHttpRequestObserver. Shared results are created lazily under one lock and cleared on disposal.
  */
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Fendavel.MInfraIS2;
 using Fendavel.MInfraIS2.Http;
@@ -34,6 +37,13 @@ namespace AgentSupport
         {
             _scanController = (controller);
         }
+
+        internal override void Handle()
+        {
+            String link = _scanController.PageLink;
+            if (link != null && Uri.TryCreate(link, UriKind.Relative, out _))
+                _scanController.Follow(State, new Uri(new Uri(Context.RequestUrl), link).ToString());
+        }
     }
 
     /// <summary>
@@ -47,6 +57,12 @@ namespace AgentSupport
             : base((controller), MInfraIS2Agents.Http.HttpState.AllowRedirect)
         {
             _scanController = (controller);
+        }
+
+        internal override void Handle()
+        {
+            if (Context.LastLocation != null)
+                _scanController.Follow(State, new Uri(new Uri(Context.RequestUrl), Context.LastLocation).ToString());
         }
     }
 
@@ -63,6 +79,20 @@ namespace AgentSupport
         {
             _scanController = (controller);
         }
+
+        /// <summary>
+        /// Asks the scanned address, not whatever the link's host name resolves to, for the link's
+        /// path, with the link's host name as the Host header.
+        /// </summary>
+        internal override void Handle()
+        {
+            String link = _scanController.PageLink;
+            if (link == null || Uri.TryCreate(link, UriKind.Relative, out _))
+                return;
+            Uri uri = new Uri(link);
+            Context.SetHostName(uri.Host);
+            _scanController.Follow(State, "http://" + Context.ServerAddress + uri.PathAndQuery);
+        }
     }
 
     /// <summary>
@@ -76,6 +106,39 @@ namespace AgentSupport
         internal StateRelay(AgentStateBase<MInfraIS2Agents.Http.HttpState> state)
         {
             _sessionContext = state;
+        }
+
+        public HTTPDeviceType DetectDeviceType(MInfraIS2Agents.Http.HttpState state, String content, out MInfraIS2Agents.Http.HtmlPage page) { return DetectDeviceTypeAndPage(state, content, out page); }
+
+        /// <summary>
+        /// Splits the page into its parts and names the first device type that stands, in any case,
+        /// in its title or a meta tag.
+        /// </summary>
+        public HTTPDeviceType DetectDeviceTypeAndPage(MInfraIS2Agents.Http.HttpState state, String content, out MInfraIS2Agents.Http.HtmlPage page)
+        {
+            content = content ?? "";
+            page = new MInfraIS2Agents.Http.HtmlPage
+            {
+                Title = Find(content, "<title[^>]*>(.*?)</title>").FirstOrDefault(),
+                Head = Find(content, "<head[^>]*>(.*?)</head>").FirstOrDefault(),
+                Body = Find(content, "<body[^>]*>(.*?)</body>").FirstOrDefault(),
+                Scripts = Find(content, "<script[^>]*>(.*?)</script>"),
+                MetaTags = Find(content, "<meta[^>]*>")
+            };
+            String text = page.Title + " " + String.Join(" ", page.MetaTags);
+            return Enum.GetValues<HTTPDeviceType>().FirstOrDefault(type => type != HTTPDeviceType.Unknown && text.Contains(type.ToString(), StringComparison.OrdinalIgnoreCase));
+        }
+
+        public HTTPDeviceType ClassifyDeviceType(MInfraIS2Agents.Http.HttpState state, String content) { return DetectDeviceTypeAndPage(state, content, out _); }
+
+        public HTTPDeviceType ResolveDeviceType(MInfraIS2Agents.Http.HttpState state, String content) { return DetectDeviceTypeAndPage(state, content, out _); }
+
+        /// <summary>
+        /// Each match's last group, or the whole match where the pattern has no group.
+        /// </summary>
+        private static System.Collections.Generic.List<String> Find(String content, String pattern)
+        {
+            return Regex.Matches(content, pattern, RegexOptions.IgnoreCase | RegexOptions.Singleline).Select(match => match.Groups[match.Groups.Count - 1].Value).ToList();
         }
     }
 
@@ -94,6 +157,36 @@ namespace AgentSupport
         {
             _detector = (detector);
         }
+
+        internal override void Handle()
+        {
+            Context.RequestUrl = "http://" + Context.ServerAddress + LogoResourcePath;
+            if (Context.SendRequest(Context) && Context.LastResult.StatusCode == HttpStatusCode.OK)
+                _detector.SpecialObserver.OnSpecialDeviceDetected(HTTPSpecialDetectType.Logo, Context.LastResult, new HTTPSpecialDevice { Name = SpeedportLteName });
+        }
+    }
+
+    /// <summary>
+    /// Runs the special-device check for one address.
+    /// </summary>
+    internal sealed class SpecialDeviceDetector : AgentStateBase<MInfraIS2Agents.Http.SpecialDeviceDetectionState>, IAddressStateHandler<MInfraIS2Agents.Http.SpecialDeviceDetectionState>
+    {
+        internal SpecialDeviceDetector(ISpecialDeviceObserver observer)
+            : base(observer)
+        {
+            SpecialObserver = observer;
+        }
+
+        internal ISpecialDeviceObserver SpecialObserver { get; }
+
+        public void HandleAddress(IPAddress address)
+        {
+            ServerAddress = address;
+            CurrentState = MInfraIS2Agents.Http.SpecialDeviceDetectionState.Identify;
+            new SpecialDeviceIdentifyStep(this).Handle();
+            CurrentState = MInfraIS2Agents.Http.SpecialDeviceDetectionState.EndScanning;
+            CompletionEvent.Set();
+        }
     }
 
     /// <summary>
@@ -106,6 +199,16 @@ namespace AgentSupport
             : base(callback)
         {
         }
+
+        public HttpRequestHelper.IHttpRequestCallback HostState { get { return Callback; } }
+
+        public String ReadBody(Stream stream) { return new StreamReader(stream).ReadToEnd(); }
+
+        public void ReportDevice(IPAddress address, String name, String manufacturer, String model, Boolean detected, Boolean completed) { Debug.WriteLine("Device " + address + ": " + name); }
+
+        public void ReportStatus(String message, Boolean detected, Boolean completed) { Debug.WriteLine("Status: " + message); }
+
+        public void ReportDetails(String name, String details, Boolean detected, Boolean completed) { Debug.WriteLine("Details " + name + ": " + details); }
     }
 
     /// <summary>
@@ -115,14 +218,55 @@ namespace AgentSupport
     internal sealed class HttpScanController : AgentStateBase<MInfraIS2Agents.Http.HttpState>, IAddressStateHandler<MInfraIS2Agents.Http.HttpState>, IDisposable
     {
         private StateRelay _stateRelay;
-        private HttpCallbackAdapter _callbackAdapter;
+        private HttpCallbackAdapter2 _callbackAdapter;
 
         internal HttpScanController(IHttpRequestObserver observer)
             : base(observer)
         {
+            ResultObserver = observer as IDeviceResultObserver;
         }
 
         private IDeviceResultObserver ResultObserver { get; }
+
+        /// <summary>
+        /// Where the last page sends a browser on, by a meta refresh or a script; null where it does not.
+        /// </summary>
+        internal String PageLink { get; private set; }
+
+        /// <summary>
+        /// Runs the stages in the order of HttpState and hands the last page's device, or the lack
+        /// of any answer, to the observer.
+        /// </summary>
+        public void HandleAddress(IPAddress address)
+        {
+            DeviceDetector = _stateRelay = new StateRelay(this);
+            _callbackAdapter = new HttpCallbackAdapter2(this);
+            Follow(MInfraIS2Agents.Http.HttpState.StartRequest, "http://" + address + "/");
+            new AllowRedirectStep(this).Handle();
+            if (LastResult == null)
+                Follow(MInfraIS2Agents.Http.HttpState.Port8080, "http://" + address + ":8080/");
+            new RelativeUriStep(this).Handle();
+            new AbsoluteUriStep(this).Handle();
+            CurrentState = MInfraIS2Agents.Http.HttpState.EndScanning;
+            HTTPDeviceType type = DeviceDetector.DetectDeviceType(CurrentState, LastContent, out MInfraIS2Agents.Http.HtmlPage page);
+            if (LastResult == null)
+                Observer?.OnFailed(0, "No answer from " + address);
+            else
+            {
+                String[] product = (LastResult.Server ?? "").Split(' ', ',')[0].Split('/');
+                ResultObserver.OnDeviceIdentified(type, LastResult, page.Title, null, product[0], product.Length > 1 ? product[1] : null);
+            }
+            CompletionEvent.Set();
+        }
+
+        internal void Follow(MInfraIS2Agents.Http.HttpState state, String url)
+        {
+            CurrentState = state;
+            RequestUrl = url;
+            SendRequest(_callbackAdapter);
+            Match link = Regex.Match(LastContent ?? "", @"(?:url=|location(?:\.href)?\s*=\s*)['""]?([^'""\s>;]+)", RegexOptions.IgnoreCase);
+            PageLink = link.Success ? link.Groups[1].Value : null;
+        }
     }
 
     internal sealed partial class HttpAgentWorker : IHttpRequestObserver, ISpecialDeviceObserver, IDeviceResultObserver, IDisposable
