@@ -248,11 +248,11 @@ namespace AgentSupport
             new RelativeUriStep(this).Handle();
             new AbsoluteUriStep(this).Handle();
             CurrentState = MInfraIS2Agents.Http.HttpState.EndScanning;
-            HTTPDeviceType type = DeviceDetector.DetectDeviceType(CurrentState, LastContent, out MInfraIS2Agents.Http.HtmlPage page);
             if (LastResult == null)
                 Observer?.OnFailed(0, "No answer from " + address);
             else
             {
+                HTTPDeviceType type = DeviceDetector.DetectDeviceType(CurrentState, LastContent, out MInfraIS2Agents.Http.HtmlPage page);
                 String[] product = (LastResult.Server ?? "").Split(' ', ',')[0].Split('/');
                 ResultObserver.OnDeviceIdentified(type, LastResult, page.Title, null, product[0], product.Length > 1 ? product[1] : null);
             }
