@@ -193,9 +193,9 @@ namespace AgentSupport
     /// Hands the request callback to HttpCallbackWrapper and adds the agent callback interface on
     /// top of it.
     /// </summary>
-    internal sealed class HttpCallbackAdapter2 : HttpCallbackWrapper, IHttpAgentCallbacks
+    internal sealed class HttpCallbackAdapter : HttpCallbackWrapper, IHttpAgentCallbacks
     {
-        internal HttpCallbackAdapter2(HttpRequestHelper.IHttpRequestCallback callback)
+        internal HttpCallbackAdapter(HttpRequestHelper.IHttpRequestCallback callback)
             : base(callback)
         {
         }
@@ -218,7 +218,7 @@ namespace AgentSupport
     internal sealed class HttpScanController : AgentStateBase<MInfraIS2Agents.Http.HttpState>, IAddressStateHandler<MInfraIS2Agents.Http.HttpState>, IDisposable
     {
         private StateRelay _stateRelay;
-        private HttpCallbackAdapter2 _callbackAdapter;
+        private HttpCallbackAdapter _callbackAdapter;
 
         internal HttpScanController(IHttpRequestObserver observer)
             : base(observer)
@@ -240,7 +240,7 @@ namespace AgentSupport
         public void HandleAddress(IPAddress address)
         {
             DeviceDetector = _stateRelay = new StateRelay(this);
-            _callbackAdapter = new HttpCallbackAdapter2(this);
+            _callbackAdapter = new HttpCallbackAdapter(this);
             Follow(MInfraIS2Agents.Http.HttpState.StartRequest, "http://" + address + "/");
             new AllowRedirectStep(this).Handle();
             if (LastResult == null)
