@@ -33,9 +33,9 @@ namespace AgentSupport
         private HttpScanController _scanController;
 
         internal RelativeUriStep(HttpScanController controller)
-            : base((controller), MInfraIS2Agents.Http.HttpState.RelativeUri)
+            : base(controller, MInfraIS2Agents.Http.HttpState.RelativeUri)
         {
-            _scanController = (controller);
+            _scanController = controller;
         }
 
         internal override void Handle()
@@ -54,9 +54,9 @@ namespace AgentSupport
         private HttpScanController _scanController;
 
         internal AllowRedirectStep(HttpScanController controller)
-            : base((controller), MInfraIS2Agents.Http.HttpState.AllowRedirect)
+            : base(controller, MInfraIS2Agents.Http.HttpState.AllowRedirect)
         {
-            _scanController = (controller);
+            _scanController = controller;
         }
 
         internal override void Handle()
@@ -75,9 +75,9 @@ namespace AgentSupport
         private HttpScanController _scanController;
 
         internal AbsoluteUriStep(HttpScanController controller)
-            : base((controller), MInfraIS2Agents.Http.HttpState.AbsoluteUri)
+            : base(controller, MInfraIS2Agents.Http.HttpState.AbsoluteUri)
         {
-            _scanController = (controller);
+            _scanController = controller;
         }
 
         /// <summary>
@@ -153,9 +153,9 @@ namespace AgentSupport
         private SpecialDeviceDetector _detector;
 
         internal SpecialDeviceIdentifyStep(SpecialDeviceDetector detector)
-            : base((detector), MInfraIS2Agents.Http.SpecialDeviceDetectionState.Identify)
+            : base(detector, MInfraIS2Agents.Http.SpecialDeviceDetectionState.Identify)
         {
-            _detector = (detector);
+            _detector = detector;
         }
 
         internal override void Handle()
@@ -366,7 +366,7 @@ namespace AgentSupport
             // Volatile flag set before the thread is stopped, so any thread that reads it
             // afterwards sees the new value.
             _disposing = true;
-            bool stopped = StopWorkerThread();
+            StopWorkerThread();
             // The fields are cleared directly and then again through the locked setters. After
             // this, a read of PageResult or SpecialDevice builds a new empty object rather than
             // returning null.

@@ -52,16 +52,15 @@ namespace AgentSupport
         }
 
         /// <summary>
-        /// Waits the abort timeout for the thread, then disposes both handlers; true when it ended.
+        /// Waits the abort timeout for the thread, then disposes both handlers.
         /// </summary>
-        private Boolean StopWorkerThread()
+        private void StopWorkerThread()
         {
             lock (_threadLock)
             {
-                Boolean ended = _workerThread == null || _workerThread.Join(500);
+                _workerThread?.Join(500);
                 _httpStateHandler?.Dispose();
                 _specialDeviceHandler?.Dispose();
-                return ended;
             }
         }
 
