@@ -7,19 +7,18 @@
  * IHttpRequestObserver. Shared results are created lazily under one lock and cleared on disposal.
  */
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Fendavel.MInfraIS2;
 using Fendavel.MInfraIS2.Http;
 using Fendavel.MInfraIS2.Info;
 using Fendavel.Utils;
-using MInfraIS2Agents;
+using MInfraIS2Agents.Http;
 
 namespace AgentSupport
 {
@@ -28,12 +27,12 @@ namespace AgentSupport
     /// keeps a typed reference, so it can reach HttpScanController members that the base type
     /// lacks.
     /// </summary>
-    internal sealed class RelativeUriStep : StateHandler<AgentStateBase<MInfraIS2Agents.Http.HttpState>, MInfraIS2Agents.Http.HttpState>
+    internal sealed class RelativeUriStep : StateHandler<AgentStateBase<HttpState>, HttpState>
     {
         private HttpScanController _scanController;
 
         internal RelativeUriStep(HttpScanController controller)
-            : base(controller, MInfraIS2Agents.Http.HttpState.RelativeUri)
+            : base(controller, HttpState.RelativeUri)
         {
             _scanController = controller;
         }
@@ -49,12 +48,12 @@ namespace AgentSupport
     /// <summary>
     /// Follows the same pattern as the relative-link step, but is bound to the AllowRedirect state.
     /// </summary>
-    internal sealed class AllowRedirectStep : StateHandler<AgentStateBase<MInfraIS2Agents.Http.HttpState>, MInfraIS2Agents.Http.HttpState>
+    internal sealed class AllowRedirectStep : StateHandler<AgentStateBase<HttpState>, HttpState>
     {
         private HttpScanController _scanController;
 
         internal AllowRedirectStep(HttpScanController controller)
-            : base(controller, MInfraIS2Agents.Http.HttpState.AllowRedirect)
+            : base(controller, HttpState.AllowRedirect)
         {
             _scanController = controller;
         }
@@ -70,12 +69,12 @@ namespace AgentSupport
     /// Bound to the AbsoluteUri state; the controller is stored twice, once in the base and once
     /// with its concrete type.
     /// </summary>
-    internal sealed class AbsoluteUriStep : StateHandler<AgentStateBase<MInfraIS2Agents.Http.HttpState>, MInfraIS2Agents.Http.HttpState>
+    internal sealed class AbsoluteUriStep : StateHandler<AgentStateBase<HttpState>, HttpState>
     {
         private HttpScanController _scanController;
 
         internal AbsoluteUriStep(HttpScanController controller)
-            : base(controller, MInfraIS2Agents.Http.HttpState.AbsoluteUri)
+            : base(controller, HttpState.AbsoluteUri)
         {
             _scanController = controller;
         }
@@ -101,23 +100,23 @@ namespace AgentSupport
     /// </summary>
     internal sealed class StateRelay : IDeviceTypeDetector
     {
-        private IHttpSessionContext<MInfraIS2Agents.Http.HttpState> _sessionContext;
+        private IHttpSessionContext<HttpState> _sessionContext;
 
-        internal StateRelay(AgentStateBase<MInfraIS2Agents.Http.HttpState> state)
+        internal StateRelay(AgentStateBase<HttpState> state)
         {
             _sessionContext = state;
         }
 
-        public HTTPDeviceType DetectDeviceType(MInfraIS2Agents.Http.HttpState state, String content, out MInfraIS2Agents.Http.HtmlPage page) { return DetectDeviceTypeAndPage(state, content, out page); }
+        public HTTPDeviceType DetectDeviceType(HttpState state, String content, out HtmlPage page) { return DetectDeviceTypeAndPage(state, content, out page); }
 
         /// <summary>
         /// Splits the page into its parts and names the first device type that stands, in any case,
         /// in its title or a meta tag.
         /// </summary>
-        public HTTPDeviceType DetectDeviceTypeAndPage(MInfraIS2Agents.Http.HttpState state, String content, out MInfraIS2Agents.Http.HtmlPage page)
+        public HTTPDeviceType DetectDeviceTypeAndPage(HttpState state, String content, out HtmlPage page)
         {
             content = content ?? "";
-            page = new MInfraIS2Agents.Http.HtmlPage
+            page = new HtmlPage
             {
                 Title = Find(content, "<title[^>]*>(.*?)</title>").FirstOrDefault(),
                 Head = Find(content, "<head[^>]*>(.*?)</head>").FirstOrDefault(),
@@ -129,14 +128,14 @@ namespace AgentSupport
             return Enum.GetValues<HTTPDeviceType>().FirstOrDefault(type => type != HTTPDeviceType.Unknown && text.Contains(type.ToString(), StringComparison.OrdinalIgnoreCase));
         }
 
-        public HTTPDeviceType ClassifyDeviceType(MInfraIS2Agents.Http.HttpState state, String content) { return DetectDeviceTypeAndPage(state, content, out _); }
+        public HTTPDeviceType ClassifyDeviceType(HttpState state, String content) { return DetectDeviceTypeAndPage(state, content, out _); }
 
-        public HTTPDeviceType ResolveDeviceType(MInfraIS2Agents.Http.HttpState state, String content) { return DetectDeviceTypeAndPage(state, content, out _); }
+        public HTTPDeviceType ResolveDeviceType(HttpState state, String content) { return DetectDeviceTypeAndPage(state, content, out _); }
 
         /// <summary>
         /// Each match's last group, or the whole match where the pattern has no group.
         /// </summary>
-        private static System.Collections.Generic.List<String> Find(String content, String pattern)
+        private static List<String> Find(String content, String pattern)
         {
             return Regex.Matches(content, pattern, RegexOptions.IgnoreCase | RegexOptions.Singleline).Select(match => match.Groups[match.Groups.Count - 1].Value).ToList();
         }
@@ -146,14 +145,14 @@ namespace AgentSupport
     /// Handles the Identify state of the special-device check. The base call only compiles if
     /// SpecialDeviceDetector is an AgentStateBase over SpecialDeviceDetectionState.
     /// </summary>
-    internal sealed class SpecialDeviceIdentifyStep : StateHandler<AgentStateBase<MInfraIS2Agents.Http.SpecialDeviceDetectionState>, MInfraIS2Agents.Http.SpecialDeviceDetectionState>
+    internal sealed class SpecialDeviceIdentifyStep : StateHandler<AgentStateBase<SpecialDeviceDetectionState>, SpecialDeviceDetectionState>
     {
         private const string LogoResourcePath = "/logo.res";
         private const string SpeedportLteName = "Speedport LTE";
         private SpecialDeviceDetector _detector;
 
         internal SpecialDeviceIdentifyStep(SpecialDeviceDetector detector)
-            : base(detector, MInfraIS2Agents.Http.SpecialDeviceDetectionState.Identify)
+            : base(detector, SpecialDeviceDetectionState.Identify)
         {
             _detector = detector;
         }
@@ -169,7 +168,7 @@ namespace AgentSupport
     /// <summary>
     /// Runs the special-device check for one address.
     /// </summary>
-    internal sealed class SpecialDeviceDetector : AgentStateBase<MInfraIS2Agents.Http.SpecialDeviceDetectionState>, IAddressStateHandler<MInfraIS2Agents.Http.SpecialDeviceDetectionState>
+    internal sealed class SpecialDeviceDetector : AgentStateBase<SpecialDeviceDetectionState>, IAddressStateHandler<SpecialDeviceDetectionState>
     {
         internal SpecialDeviceDetector(ISpecialDeviceObserver observer)
             : base(observer)
@@ -182,9 +181,9 @@ namespace AgentSupport
         public void HandleAddress(IPAddress address)
         {
             ServerAddress = address;
-            CurrentState = MInfraIS2Agents.Http.SpecialDeviceDetectionState.Identify;
+            CurrentState = SpecialDeviceDetectionState.Identify;
             new SpecialDeviceIdentifyStep(this).Handle();
-            CurrentState = MInfraIS2Agents.Http.SpecialDeviceDetectionState.EndScanning;
+            CurrentState = SpecialDeviceDetectionState.EndScanning;
             CompletionEvent.Set();
         }
     }
@@ -215,7 +214,7 @@ namespace AgentSupport
     /// Runs the HTTP stage sequence for one address; the observer given to the constructor is
     /// passed on to AgentStateBase.
     /// </summary>
-    internal sealed class HttpScanController : AgentStateBase<MInfraIS2Agents.Http.HttpState>, IAddressStateHandler<MInfraIS2Agents.Http.HttpState>, IDisposable
+    internal sealed class HttpScanController : AgentStateBase<HttpState>, IAddressStateHandler<HttpState>, IDisposable
     {
         private StateRelay _stateRelay;
         private HttpCallbackAdapter _callbackAdapter;
@@ -241,25 +240,25 @@ namespace AgentSupport
         {
             DeviceDetector = _stateRelay = new StateRelay(this);
             _callbackAdapter = new HttpCallbackAdapter(this);
-            Follow(MInfraIS2Agents.Http.HttpState.StartRequest, "http://" + address + "/");
+            Follow(HttpState.StartRequest, "http://" + address + "/");
             new AllowRedirectStep(this).Handle();
             if (LastResult == null)
-                Follow(MInfraIS2Agents.Http.HttpState.Port8080, "http://" + address + ":8080/");
+                Follow(HttpState.Port8080, "http://" + address + ":8080/");
             new RelativeUriStep(this).Handle();
             new AbsoluteUriStep(this).Handle();
-            CurrentState = MInfraIS2Agents.Http.HttpState.EndScanning;
+            CurrentState = HttpState.EndScanning;
             if (LastResult == null)
                 Observer?.OnFailed(0, "No answer from " + address);
             else
             {
-                HTTPDeviceType type = DeviceDetector.DetectDeviceType(CurrentState, LastContent, out MInfraIS2Agents.Http.HtmlPage page);
+                HTTPDeviceType type = DeviceDetector.DetectDeviceType(CurrentState, LastContent, out HtmlPage page);
                 String[] product = (LastResult.Server ?? "").Split(' ', ',')[0].Split('/');
                 ResultObserver.OnDeviceIdentified(type, LastResult, page.Title, null, product[0], product.Length > 1 ? product[1] : null);
             }
             CompletionEvent.Set();
         }
 
-        internal void Follow(MInfraIS2Agents.Http.HttpState state, String url)
+        internal void Follow(HttpState state, String url)
         {
             CurrentState = state;
             RequestUrl = url;
@@ -281,8 +280,8 @@ namespace AgentSupport
         /// <summary>
         /// One handler runs the page scan and the other runs the special-device check.
         /// </summary>
-        private IAddressStateHandler<MInfraIS2Agents.Http.HttpState> _httpStateHandler;
-        private IAddressStateHandler<MInfraIS2Agents.Http.SpecialDeviceDetectionState> _specialDeviceHandler;
+        private IAddressStateHandler<HttpState> _httpStateHandler;
+        private IAddressStateHandler<SpecialDeviceDetectionState> _specialDeviceHandler;
         private String _sessionId;
         private MainPageResult _mainPageResult;
         /// <summary>
@@ -392,13 +391,13 @@ namespace AgentSupport
 
     internal interface IDeviceTypeDetector
     {
-        HTTPDeviceType DetectDeviceType(MInfraIS2Agents.Http.HttpState state, String content, out MInfraIS2Agents.Http.HtmlPage page);
+        HTTPDeviceType DetectDeviceType(HttpState state, String content, out HtmlPage page);
 
-        HTTPDeviceType DetectDeviceTypeAndPage(MInfraIS2Agents.Http.HttpState state, String content, out MInfraIS2Agents.Http.HtmlPage page);
+        HTTPDeviceType DetectDeviceTypeAndPage(HttpState state, String content, out HtmlPage page);
 
-        HTTPDeviceType ClassifyDeviceType(MInfraIS2Agents.Http.HttpState state, String content);
+        HTTPDeviceType ClassifyDeviceType(HttpState state, String content);
         
-        HTTPDeviceType ResolveDeviceType(MInfraIS2Agents.Http.HttpState state, String content);
+        HTTPDeviceType ResolveDeviceType(HttpState state, String content);
     }
 
     /// <summary>
